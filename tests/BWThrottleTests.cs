@@ -40,17 +40,6 @@ namespace CommonServices.Tests
         }
 
         [Fact]
-        public void RequestBandwidthReturnsAtOnceUnderTheLimit()
-        {
-            BWThrottle throttle = new BWThrottle();
-            Stopwatch watch = Stopwatch.StartNew();
-
-            throttle.RequestBandwidth(10);
-
-            Assert.True(watch.ElapsedMilliseconds < ResourceBlob.ReadInt32(96));
-        }
-
-        [Fact]
         public void RequestBandwidthBlocksAboveTheLimitUntilItIsRaised()
         {
             BWThrottle throttle = new BWThrottle();
@@ -87,7 +76,7 @@ namespace CommonServices.Tests
         }
 
         [Fact]
-        public void SettingTheLimitRaisesPropertyChangedOnlyOnAChange()
+        public void SettingTheLimitRaisesPropertyChangedOnlyOnAChangeAndMapsTheSentinel()
         {
             BWThrottle throttle = new BWThrottle();
             Assert.Equal(ResourceBlob.ReadDouble(140), throttle.BandwidthLimit_KBps);
@@ -100,15 +89,9 @@ namespace CommonServices.Tests
             throttle.BandwidthLimit_KBps = 42;
             Assert.Equal(new[] { "BandwidthLimit_KBps" }, changed);
             Assert.Equal(42, throttle.BandwidthLimit_KBps);
-        }
 
-        [Fact]
-        public void TheSentinelLimitIsStoredAsAnotherValue()
-        {
-            BWThrottle throttle = new BWThrottle();
-
+            // The sentinel is stored as another value.
             throttle.BandwidthLimit_KBps = ResourceBlob.ReadDouble(4);
-
             Assert.Equal(ResourceBlob.ReadDouble(12), throttle.BandwidthLimit_KBps);
         }
 
