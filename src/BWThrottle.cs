@@ -5,7 +5,8 @@
  * kilobytes by the time since the oldest sample. RequestBandwidth re-reads that rate in a sleep
  * loop until it is no longer above BandwidthLimit_KBps, and GetSuggestedChunkSize derives a size
  * from the same rate and limit. Every read and write of the sample list happens under a lock on
- * it, and the limit setter swaps in a new list when the limit moves off zero.
+ * it, and the limit setter empties the list when the limit moves off zero. A limit of zero
+ * disables the throttle, so RequestBandwidth never waits then.
  */
 using System;
 using System.Collections.Generic;
@@ -95,12 +96,12 @@ namespace CommonServices
                         // When re-enabling from disabled, start with a fresh transfer bandwidth buffer
                         if (bandwidthLimit_KBps_ == 0)
                         {
-                            // The new list is assigned inside a lock taken on the old one, so
-                            // samples recorded while the limit was zero are dropped, and the rate
-                            // is measured from scratch.
+                            // The list is emptied under its own lock, so samples recorded while
+                            // the limit was zero are dropped, and the rate is measured from
+                            // scratch.
                             lock (bytesOverTime_)
                             {
-                                bytesOverTime_ = new List<BandwidthSample>();
+                                bytesOverTime_.Clear();
                             }
                         }
 
@@ -202,8 +203,9 @@ namespace CommonServices
         /// </summary>
         public void RequestBandwidth(double kBRequested)
         {
-            // Ping for new data to either stop or allow the transfer to continue
-            while (CurrentBandwidth_KBps > BandwidthLimit_KBps)
+            // Ping for new data to either stop or allow the transfer to continue; a limit of zero
+            // means throttling is disabled, so the request never waits then
+            while (BandwidthLimit_KBps != 0 && CurrentBandwidth_KBps > BandwidthLimit_KBps)
             {
                 // Wait, then try again
                 Thread.Sleep(ResourceBlob.ReadInt32(96));

@@ -84,8 +84,8 @@ namespace CommonServices
             {
                 ThrowLastWin32Error();
             }
-            WindowsIdentity id = new WindowsIdentity(tokenHandle);
-            impersonatedUser = id.Impersonate();
+            using (WindowsIdentity id = new WindowsIdentity(tokenHandle))
+                impersonatedUser = id.Impersonate();
         }
 
         /// <summary>

@@ -50,6 +50,12 @@ namespace CommonServices.Tests
             Assert.False(requester.Join(500));
             throttle.BandwidthLimit_KBps = double.MaxValue;
             Assert.True(requester.Join(10000));
+
+            // A limit of zero disables the throttle: no wait, though the rate is far above it.
+            throttle.BandwidthLimit_KBps = 0;
+            requester = new Thread(() => throttle.RequestBandwidth(1)) { IsBackground = true };
+            requester.Start();
+            Assert.True(requester.Join(2000));
         }
 
         [Fact]
