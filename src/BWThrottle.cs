@@ -31,7 +31,7 @@ namespace CommonServices
     public class BWThrottle
     {
         // Bandwidth requests will be kept for this many seconds
-        private const long MSECONDS_TO_REMEMBER = 30;
+        private const long SECONDS_TO_REMEMBER = 30;
 
         /// <summary>
         /// One call to NotifyBandwidthUsed: the kilobytes reported and the DateTime.Now tick count
@@ -43,10 +43,10 @@ namespace CommonServices
             public long TimestampTicks;
         };
 
-        // The list of transfers that have occurred. Data older than MSECONDS_TO_REMEMBER seconds will be deleted.
+        // The list of transfers that have occurred. Data older than SECONDS_TO_REMEMBER seconds will be deleted.
         private List<BandwidthSample> bytesOverTime_;
 
-        // True when we need to recalc CurrentKBps
+        // True when we need to recalc CurrentBandwidth_KBps
         private bool kBpsNeedsUpdating_ = false;
 
         // Optimization. Zero stays zero, so keep track of that
@@ -69,7 +69,7 @@ namespace CommonServices
         }
 
         // True when there are transfers in the bandwidth buffer
-        private bool IsBandwidthLimitEnabled_ { get { return bytesOverTime_.Count > 0; } }
+        private bool HasTransfers_ { get { return bytesOverTime_.Count > 0; } }
 
         public delegate void PropertyChangedHandler(string propertyName);
 
@@ -134,7 +134,7 @@ namespace CommonServices
                 RecheckTransferBandwidth_();
 
                 // If we need to recalc the number of kbps, do it here
-                if (kBpsNeedsUpdating_ || lastBandwidthWasZero_ || IsBandwidthLimitEnabled_)
+                if (kBpsNeedsUpdating_ || lastBandwidthWasZero_ || HasTransfers_)
                 {
                     double totalBytesTransferred = 0;
 
@@ -213,7 +213,7 @@ namespace CommonServices
         }
 /// <summary>
         /// This registers the number of kBTransferred that got transferred since the last time this 
-        /// was called. This should be called at least once every MSECONDS_TO_REMEMBER seconds so that
+        /// was called. This should be called at least once every SECONDS_TO_REMEMBER seconds so that
         /// the bandwidth throttling algorithm performs correctly. 
         /// 
         /// - kBTransferred: the kilobytes that have been transferred since the last call to this function
@@ -233,27 +233,27 @@ namespace CommonServices
         }
 
         /// <summary>
-        /// Removes any bytes transferred messages that are over MSECONDS_TO_REMEMBER seconds old.
-        /// This function takes care of determining if a CurrentKBps calculation is needed. 
+        /// Removes any bytes transferred messages that are over SECONDS_TO_REMEMBER seconds old.
+        /// This function takes care of determining if a CurrentBandwidth_KBps calculation is needed. 
         /// </summary>
         private void RecheckTransferBandwidth_()
         {
-            long currentTimeMS = DateTime.Now.Ticks;
-            // The constant counts seconds despite its name: 30 × TimeSpan.TicksPerSecond ticks, so
-            // a sample recorded exactly 30 seconds ago or earlier is cut off.
-            long oldestTimeMS = currentTimeMS - MSECONDS_TO_REMEMBER * TimeSpan.TicksPerSecond;
+            long currentTicks = DateTime.Now.Ticks;
+            // The cutoff lies 30 × TimeSpan.TicksPerSecond ticks back, so a sample recorded exactly
+            // 30 seconds ago or earlier is cut off.
+            long oldestTicks = currentTicks - SECONDS_TO_REMEMBER * TimeSpan.TicksPerSecond;
 
             List<BandwidthSample> toRemove = new List<BandwidthSample>();
 
             lock (bytesOverTime_)
             {
                 int numToRemove = 0;
-                // Remove all transfers over MSECONDS_TO_REMEMBER seconds old
+                // Remove all transfers over SECONDS_TO_REMEMBER seconds old
                 foreach (BandwidthSample transfer in bytesOverTime_)
                 {
                     // Samples are collected first and removed afterwards because List.Remove
                     // cannot be called while a foreach is enumerating the same list.
-                    if (oldestTimeMS >= transfer.TimestampTicks)
+                    if (oldestTicks >= transfer.TimestampTicks)
                         toRemove.Add(transfer);
                 }
 
