@@ -29,13 +29,13 @@ namespace CommonServices
         private const int LOGON32_PROVIDER_WINNT35 = 1;
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        static extern bool LogonUser(String p0, String p1, String p2, int p3, int p4, ref IntPtr p5);
+        static extern bool LogonUser(String lpszUsername, String lpszDomain, String lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
-        private static extern int FormatMessage(int p0, ref IntPtr p1, int p2, int p3, ref String p4, int p5, ref IntPtr p6);
+        private static extern int FormatMessage(int dwFlags, ref IntPtr lpSource, int dwMessageId, int dwLanguageId, ref String lpBuffer, int nSize, ref IntPtr Arguments);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        static extern bool CloseHandle(IntPtr p0);
+        static extern bool CloseHandle(IntPtr hObject);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern bool DuplicateToken(IntPtr existingTokenHandle, int SECURITY_IMPERSONATION_LEVEL, ref IntPtr duplicateTokenHandle);
